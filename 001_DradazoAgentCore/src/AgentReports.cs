@@ -14,7 +14,7 @@ public static class AgentReports
     public static byte[] Csv(IEnumerable<MeterReading>readings)
     {
         var lines=new List<string>{"Fabricante;Modelo;Serie;Endereco;Coleta;PB;Colorido;Total"};
-        lines.AddRange(readings.Select(r=>string.Join(';',[r.Printer.Manufacturer,r.Printer.Model,r.Printer.SerialNumber??"",r.Printer.DevicePath??"",r.CollectedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz"),Count(r.MonoPages),Count(r.ColorPages),Count(r.TotalPages)].Select(CsvCell))));
+        lines.AddRange(readings.Select(r=>string.Join(';',new[]{r.Printer.Manufacturer,r.Printer.Model,r.Printer.SerialNumber??"",r.Printer.DevicePath??"",r.CollectedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz"),Count(r.MonoPages),Count(r.ColorPages),Count(r.TotalPages)}.Select(CsvCell))));
         // The UTF-8 BOM lets spreadsheet programs detect the encoding; lines end with CRLF.
         return Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(string.Join("\r\n",lines)+"\r\n")).ToArray();
     }

@@ -4,19 +4,30 @@ namespace Dradazo.Agent.Core;
 
 public static class LinuxUsbDiscovery
 {
-    public static string[] Parse(string output) => output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+    public static string[] Parse(string output) => Devices(output).Select(device => device.Name)
+        .Distinct(StringComparer.Ordinal)
+        .Order(StringComparer.Ordinal)
+        .ToArray();
+
+    /// <summary>
+    /// The USB queues of lpstat -v output, each with its device URI.
+    /// </summary>
+    public static (string Name, string Uri)[] Devices(string output) => output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
         .Select(line => line.Trim())
         .Where(line => line.StartsWith("device for ", StringComparison.Ordinal))
         .Select(line => line[11..].Split(": ", 2, StringSplitOptions.None))
         .Where(parts => parts.Length == 2 && parts[0].Length > 0 &&
             (parts[1].StartsWith("usb://", StringComparison.OrdinalIgnoreCase) ||
              parts[1].StartsWith("hp:/usb/", StringComparison.OrdinalIgnoreCase)))
-        .Select(parts => parts[0])
-        .Distinct(StringComparer.Ordinal)
-        .Order(StringComparer.Ordinal)
+        .Select(parts => (parts[0], parts[1]))
         .ToArray();
 
-    public static async Task<string[]> DiscoverAsync(CancellationToken token)
+    public static async Task<string[]> DiscoverAsync(CancellationToken token) => Parse(await QueryAsync(token));
+
+    /// <summary>
+    /// Runs lpstat -v against the local CUPS and returns what it printed.
+    /// </summary>
+    public static async Task<string> QueryAsync(CancellationToken token)
     {
         var startInfo = new ProcessStartInfo("lpstat")
         {
@@ -63,7 +74,7 @@ public static class LinuxUsbDiscovery
                     throw new InvalidOperationException(
                         "Falha ao consultar o CUPS local. Verifique o serviço de impressão e o cadastro da impressora. " +
                         errorText.Trim());
-                return Parse(outputText);
+                return outputText;
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {

@@ -365,7 +365,7 @@ public sealed class AgentApp : Application
         printerRows.Children.Add(PrinterRow(["Nº", "IP / conexão", "Modelo", "Número de série", "Data / hora", "PB", "Colorido", "Total"], true));
         int rowNumber=0;
         // USB readings are listed first and numbered before the network rows.
-        foreach(var reading in latestReadings.Values.Where(r=>r.Printer.Source==CollectionSource.Usb))printerRows.Children.Add(PrinterRow([(++rowNumber).ToString(),"USB",reading.Printer.Model,reading.Printer.SerialNumber??"—",reading.CollectedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss"),reading.MonoPages?.ToString()??"—",reading.ColorPages?.ToString()??"—",reading.TotalPages?.ToString()??"—"],false));
+        foreach(var reading in latestReadings.Values.Where(r=>r.Printer.Source==PrinterSource.Usb))printerRows.Children.Add(PrinterRow([(++rowNumber).ToString(),"USB",reading.Printer.Model,reading.Printer.SerialNumber??"—",reading.CollectedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss"),reading.MonoPages?.ToString()??"—",reading.ColorPages?.ToString()??"—",reading.TotalPages?.ToString()??"—"],false));
         foreach (var printer in discovered.Values.OrderBy(p=>p.Configuration.Address,StringComparer.Ordinal)) {
             latestReadings.TryGetValue(printer.Configuration.Address, out var last);
             // A stored reading whose serial differs from the discovered device's serial is not
@@ -466,7 +466,7 @@ public sealed class AgentApp : Application
         updateCheck.Click+=async(_,_)=>await CheckUpdates(true);
         updateDownload.IsEnabled=availableRelease!=null;
         updateDownload.Click+=(_,_)=>{try{if(availableRelease!=null)AppUpdates.Download(availableRelease);}catch{updateMessage.Text="Não foi possível abrir o navegador. Tente novamente.";}};
-        var generatePdf=ActionButton("Gerar PDF"),importLicense=ActionButton("Importar licença offline");
+        Button generatePdf=ActionButton("Gerar PDF"),importLicense=ActionButton("Importar licença offline");
         var licenseId=new TextBox{IsReadOnly=true,MaxWidth=560,HorizontalAlignment=Avalonia.Layout.HorizontalAlignment.Left};
         importLicense.Click+=async(_,_)=>
         {
