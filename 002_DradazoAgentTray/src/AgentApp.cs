@@ -443,6 +443,7 @@ public sealed class AgentApp : Application
             {
                 await settingsPage.LoadAsync();
                 await StartServicesAsync();
+                syncSchedule.Reset();
                 tabs!.SelectedIndex = 0;
             }
             catch (Exception exception)
