@@ -4,6 +4,7 @@
 #   - network printers: one snmpd per stubs/printers/ADDRESS.conf, on ADDRESS port 161;
 #   - USB printers: the local cupsd with the queues of stubs/usb-queues.txt (usb:// device URIs).
 # Usage: bash stubs/start.sh DATA_FOLDER    the agent keeps its files under DATA_FOLDER
+#        bash stubs/start.sh DATA_FOLDER client    the same, as a USB client install
 #        bash stubs/start.sh --stand-ins     the stand-ins alone
 # Stand-ins already running are left as they are. Needs root for port 161 and cupsd.
 set -euo pipefail
@@ -34,7 +35,6 @@ for _ in $(seq 40); do lpstat -h localhost:631 -r >/dev/null 2>&1 && break; slee
 grep -v '^#' "$here/usb-queues.txt" | while read -r name uri; do lpadmin -h localhost:631 -p "$name" -E -v "$uri"; done
 
 if ! [ -f "$RUN/store.pid" ] || ! kill -0 "$(cat "$RUN/store.pid")" 2>/dev/null; then
-  rm -f "$RUN/store-certificate.pem"
   dotnet build -v q "$here/store" >/dev/null
   nohup dotnet run --no-build --project "$here/store" -- "$here/store/store-data.json" "$RUN/store-certificate.pem" > "$RUN/store.log" 2>&1 &
   echo $! > "$RUN/store.pid"
@@ -46,6 +46,13 @@ echo "Stand-ins ready: store https://127.0.0.1:8443 (certificate $RUN/store-cert
 if [ -z "${DISPLAY:-}" ]; then
   pgrep -f "Xvfb :99" >/dev/null || { Xvfb :99 -screen 0 1400x950x24 >/dev/null 2>&1 & sleep 1; }
   export DISPLAY=:99
+fi
+# The installer, which is not part of these sources, chooses the role: "client" stands in for it
+# by writing a new data folder's first configuration as a USB client.
+config="$1/DRADAZO/Agente/agent-configuration.json"
+if [ "${2:-}" = client ] && ! [ -f "$config" ]; then
+  mkdir -p "$(dirname "$config")"
+  printf '{ "Role": "client", "NetworkCollectionEnabled": false, "UsbCollectionEnabled": true, "InstallationId": "%s" }\n' "$(cat /proc/sys/kernel/random/uuid)" > "$config"
 fi
 mkdir -p "$1"
 dotnet build -v q "$here/../002_DradazoAgentTray" >/dev/null

@@ -1,8 +1,8 @@
 // Stand-in for the store's server, which receives the agents' readings and commands them from
 // its web panel. Not the real service: it runs on this machine over HTTPS with a self-signed
-// certificate that it makes at start, and serves only the routes that the agent calls. Its
-// enrolments and releases come from a data file; /panel/... lets a person queue a remote command
-// and see what the agents sent.
+// certificate that it makes on its first start, and serves only the routes that the agent
+// calls. Its enrolments and releases come from a data file; /panel/... lets a person queue a
+// remote command and see what the agents sent.
 // Usage: dotnet run --project stubs/store -- DATA_FILE CERTIFICATE_PEM_OUT [PORT]
 using System.Net;
 using System.Security.Cryptography;
@@ -12,15 +12,21 @@ using System.Text.Json.Nodes;
 var data = JsonNode.Parse(File.ReadAllText(args[0]))!;
 var port = args.Length > 2 ? int.Parse(args[2]) : 8443;
 
-using var key = RSA.Create(2048);
-var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-var names = new SubjectAlternativeNameBuilder();
-names.AddIpAddress(IPAddress.Loopback);
-names.AddDnsName("localhost");
-request.CertificateExtensions.Add(names.Build());
-using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-File.WriteAllText(args[1], created.ExportCertificatePem());
-var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+// The certificate is made once and kept beside the PEM, so agents keep trusting a restarted store.
+var pfx = Path.ChangeExtension(args[1], ".pfx");
+if (!File.Exists(pfx))
+{
+    using var key = RSA.Create(2048);
+    var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var names = new SubjectAlternativeNameBuilder();
+    names.AddIpAddress(IPAddress.Loopback);
+    names.AddDnsName("localhost");
+    request.CertificateExtensions.Add(names.Build());
+    using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    File.WriteAllBytes(pfx, created.Export(X509ContentType.Pfx));
+    File.WriteAllText(args[1], created.ExportCertificatePem());
+}
+var certificate = X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
