@@ -30,8 +30,10 @@ for conf in "$here"/printers/*.conf; do
   MIBS= MIBDIRS=/nonexistent snmpd -C -c "$conf" -p "$pid" -Lf "$RUN/snmpd-$address.log" "udp:$address:161"
 done
 
-lpstat -h localhost:631 -r >/dev/null 2>&1 || cupsd
-for _ in $(seq 40); do lpstat -h localhost:631 -r >/dev/null 2>&1 && break; sleep 0.25; done
+# lpstat -r exits 0 whether or not the scheduler runs: read what it says.
+cups_running() { LC_ALL=C lpstat -h localhost:631 -r 2>/dev/null | grep -q "is running"; }
+cups_running || cupsd
+for _ in $(seq 40); do cups_running && break; sleep 0.25; done
 grep -v '^#' "$here/usb-queues.txt" | while read -r name uri; do lpadmin -h localhost:631 -p "$name" -E -v "$uri"; done
 
 if ! [ -f "$RUN/store.pid" ] || ! kill -0 "$(cat "$RUN/store.pid")" 2>/dev/null; then
