@@ -41,18 +41,18 @@ public sealed class PrinterSnmpReader
             var found = ErrorNames.Where((_, bit) => bit / 8 < bits.Bytes.Length && (bits.Bytes[bit / 8] & (0x80 >> bit % 8)) != 0).ToArray();
             metadata["errors"] = found.Length == 0 ? "Sem erros" : string.Join(", ", found);
         }
-        // A level against its capacity gives the percentage; the MIB's negative levels (unknown,
-        // some remaining) are kept as they are and shown as not reported.
-        var levels = supplies.Where(supply => Text(supply.Name) is not null).Select(supply => (Number(supply.Level), Number(supply.Capacity)) switch
+        // A level against its capacity gives the percentage; where either is unknown (the MIB's
+        // negative values) the level is -1, shown as not reported.
+        var levels = supplies.Where(supply => Text(supply.Name) is not null).Select(supply => new
         {
-            ({ } level, { } capacity) when level >= 0 && capacity > 0 => new { name = Text(supply.Name), percent = level * 100 / capacity },
-            (var level, _) => new { name = Text(supply.Name), percent = level ?? -2 }
+            name = Text(supply.Name),
+            percent = Number(supply.Level) is long level && level >= 0 && Number(supply.Capacity) is long capacity && capacity > 0 ? level * 100 / capacity : -1
         }).ToArray();
         if (levels.Length > 0) metadata["supplies"] = JsonSerializer.Serialize(levels);
 
         var model = printer.Model.Length > 0 ? printer.Model : Text(description) ?? "";
         return new MeterReading(new PrinterIdentity(PrinterSource.Network, printer.Manufacturer, model, Text(serial), printer.Address), DateTimeOffset.UtcNow,
-            printer.MonoCounterOid.Length > 0 ? Number(printer.MonoCounterOid) : null, printer.ColorCounterOid.Length > 0 ? Number(printer.ColorCounterOid) : null, Number(total), metadata);
+            Number(printer.MonoCounterOid), Number(printer.ColorCounterOid), Number(total), metadata);
     }
 
     /// <summary>

@@ -64,7 +64,7 @@ public class NetworkTests
         Assert.Equal(new PrinterIdentity(PrinterSource.Network, "", "Brother MFC-L8900CDW", "E78123B0N456", "127.0.0.3"), reading.Printer);
         Assert.Equal((60100L, 31670L, 91770L), (reading.MonoPages, reading.ColorPages, reading.TotalPages));
         Assert.Equal(("Imprimindo", "Sem papel"), (reading.Metadata!["status"], reading.Metadata["errors"]));
-        Assert.Equal("""[{"name":"Toner preto","percent":64},{"name":"Toner ciano","percent":-3}]""", reading.Metadata["supplies"]);
+        Assert.Equal("""[{"name":"Toner preto","percent":64},{"name":"Toner ciano","percent":-1}]""", reading.Metadata["supplies"]);
         Assert.Contains("127.0.0.9", Assert.Single(result.Failures).Message);
         Assert.Equal([false, true], log);
         Assert.Equal((AgentStatus.Error, 1), (coordinator.Status, (await queue.PeekAsync(default)).Count));
