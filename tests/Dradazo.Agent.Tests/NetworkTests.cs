@@ -31,7 +31,7 @@ public class NetworkTests
         var found = new List<DiscoveredPrinter>();
         var progress = new List<string>();
         var pauses = 0;
-        await new NetworkDiscovery(new PrinterSnmpReader()).ScanAsync([new NetworkPrinterConfiguration { Address = "127.0.0.2-127.0.0.5", TimeoutMilliseconds = 500 }],
+        await new NetworkDiscovery(new PrinterSnmpReader()).ScanAsync([new NetworkPrinterConfiguration { Address = "127.0.0.2-127.0.0.5" }],
             _ => { pauses++; return Task.CompletedTask; }, found.Add, progress.Add, default);
         Assert.Equal(["127.0.0.2", "127.0.0.3", "127.0.0.4"], found.Select(p => p.Configuration.Address));
         Assert.Equal(("HP LaserJet Pro M404dn", "PHBQA12345"), (found[0].Model, found[0].SerialNumber));
