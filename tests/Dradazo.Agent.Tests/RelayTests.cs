@@ -28,7 +28,8 @@ public class RelayTests
 
         await Assert.ThrowsAnyAsync<Exception>(() => AgentRelay.SendAsync(client with { RelayToken = new string('0', 48) }, [TestSupport.UsbReading("X1", 1)], default));
         await Assert.ThrowsAnyAsync<Exception>(() => AgentRelay.SendAsync(client with { RelayCertificate = new string('A', 64) }, [TestSupport.UsbReading("X2", 1)], default));
-        var network = TestSupport.UsbReading("X3", 1) with { Printer = TestSupport.UsbReading("X3", 1).Printer with { Source = PrinterSource.Network } };
+        var usb = TestSupport.UsbReading("X3", 1);
+        var network = usb with { Printer = usb.Printer with { Source = PrinterSource.Network } };
         await Assert.ThrowsAnyAsync<Exception>(() => AgentRelay.SendAsync(client, [network], default));
         Assert.Single(received);
         Assert.Throws<InvalidOperationException>(() => new AgentRelay(server with { RelayToken = "curta" }, _ => Task.CompletedTask));
