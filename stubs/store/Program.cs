@@ -67,7 +67,8 @@ app.MapPost("/agent/commands/{id:long}/complete", async (HttpRequest http, long 
     lock (commands)
     {
         command = commands.FirstOrDefault(c => c["id"]!.GetValue<long>() == id && c["token"]!.GetValue<string>() == enrolment["token"]!.GetValue<string>());
-        if (command is not null) command["completed"] = body?.DeepClone();
+        // Only a completion with success true closes the command; after a failed one it is offered again.
+        if (command is not null && (bool?)body?["success"] == true) command["completed"] = body.DeepClone();
     }
     return Received("complete " + id, enrolment, body, command is null ? Results.NotFound() : Results.Ok());
 });
