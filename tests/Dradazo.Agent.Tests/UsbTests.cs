@@ -8,8 +8,9 @@ public class UsbTests
     {
         Assert.Contains("Recepcao_LaserJet", await UsbPrinterCollector.DiscoverAsync(default));
         var readings = new List<MeterReading>();
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new UsbPrinterCollector(["Recepcao_LaserJet", "Fila_Removida"]).CollectAsync(readings, default));
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new UsbPrinterCollector(["Recepcao_LaserJet", "Fila_Removida", "Sem_Serie"]).CollectAsync(readings, default));
         Assert.Contains("Fila_Removida", error.Message);
+        Assert.Contains("série no CUPS: Sem_Serie", error.Message);
         var reading = Assert.Single(readings);
         Assert.Equal(new PrinterIdentity(PrinterSource.Usb, "HP", "LaserJet M110we", "VNB3K12345", "usb:Recepcao_LaserJet"), reading.Printer);
         Assert.Null(reading.TotalPages);
