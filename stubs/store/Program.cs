@@ -67,8 +67,8 @@ app.MapPost("/agent/commands/{id:long}/complete", async (HttpRequest http, long 
     lock (commands)
     {
         command = commands.FirstOrDefault(c => c["id"]!.GetValue<long>() == id && c["token"]!.GetValue<string>() == enrolment["token"]!.GetValue<string>());
-        // Only a completion with success true closes the command; after a failed one it is offered again.
-        if (command is not null && (bool?)body?["success"] == true) command["completed"] = body.DeepClone();
+        // A completion closes the command unless it carries the agent's paused message; that one runs later.
+        if (command is not null && (string?)body?["message"] != "Coleta pausada localmente pelo operador.") command["completed"] = body.DeepClone();
     }
     return Received("complete " + id, enrolment, body, command is null ? Results.NotFound() : Results.Ok());
 });
