@@ -68,7 +68,7 @@ app.MapPost("/agent/commands/{id:long}/complete", async (HttpRequest http, long 
     {
         command = commands.FirstOrDefault(c => c["id"]!.GetValue<long>() == id && c["token"]!.GetValue<string>() == enrolment["token"]!.GetValue<string>());
         // A completion closes the command unless it carries the agent's paused message; that one runs later.
-        if (command is not null && (string?)body?["message"] != "Coleta pausada localmente pelo operador.") command["completed"] = body.DeepClone();
+        if (command is not null && body is not null && (string?)body["message"] != "Coleta pausada localmente pelo operador.") command["completed"] = body.DeepClone();
     }
     return Received("complete " + id, enrolment, body, command is null ? Results.NotFound() : Results.Ok());
 });
