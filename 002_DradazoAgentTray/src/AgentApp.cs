@@ -533,7 +533,8 @@ public sealed class AgentApp : Application
                 {
                     // This key format must match the "usb:" prefix that CollectAsync strips.
                     var key="usb:"+name;
-                    var check=new CheckBox{Content=name,IsChecked=selectedPrinters.Contains(key)};
+                    // A single "_" in content is taken as an access-key marker and hidden; "__" shows one.
+                    var check=new CheckBox{Content=name.Replace("_","__"),IsChecked=selectedPrinters.Contains(key)};
                     check.IsCheckedChanged+=async(_,_)=>{if(check.IsChecked.GetValueOrDefault())selectedPrinters.Add(key);else selectedPrinters.Remove(key);RefreshUsbCount();try{await inventoryLock.WaitAsync();try{Directory.CreateDirectory(AgentFiles.Root);await File.WriteAllTextAsync(SelectionPath+".tmp",JsonSerializer.Serialize(selectedPrinters.ToArray()));File.Move(SelectionPath+".tmp",SelectionPath,true);}finally{inventoryLock.Release();}}catch(Exception ex){scanStatus.Text=ex.Message;}};
                     usbRows.Children.Add(check);
                 }
