@@ -277,7 +277,7 @@ public sealed class AgentApp : Application
             // example, 250 readings go as 100, 100 and 50; if the second send throws, 150 stay
             // queued for the next attempt.
             foreach(var batch in readings.Chunk(100)){await AgentRelay.SendAsync(configuration,batch,stopping.Token);await readingQueue.RemoveAsync(batch,stopping.Token);}
-            syncStatus.Text="Leituras enviadas ao Agent servidor pela rede local.";return;
+            syncStatus.Text=readings.Count==0?"Nenhuma leitura pendente para enviar.":"Leituras enviadas ao Agent servidor pela rede local.";return;
         }
         // With an offline licence, readings stay in the queue and are never sent over the
         // internet.
