@@ -57,5 +57,5 @@ if [ "${2:-}" = client ] && ! [ -f "$config" ]; then
   printf '{ "Role": "client", "NetworkCollectionEnabled": false, "UsbCollectionEnabled": true, "InstallationId": "%s" }\n' "$(cat /proc/sys/kernel/random/uuid)" > "$config"
 fi
 mkdir -p "$1"
-dotnet build -v q "$here/../002_DradazoAgentTray" >/dev/null
-SSL_CERT_FILE="$RUN/store-certificate.pem" XDG_DATA_HOME=$(cd "$1" && pwd) exec dotnet run --no-build --project "$here/../002_DradazoAgentTray"
+dotnet build -v q "$here/../Dradazo.Agent.Tray" >/dev/null
+SSL_CERT_FILE="$RUN/store-certificate.pem" XDG_DATA_HOME=$(cd "$1" && pwd) exec dotnet run --no-build --project "$here/../Dradazo.Agent.Tray"
