@@ -114,7 +114,7 @@ public sealed class AgentApp : Application
         if (collecting || paused || stopping.IsCancellationRequested) return; collecting = true; collectionCancellation = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token); lastCollectionSucceeded = false;
         try
         {
-            var config = await AgentFiles.ReadAsync(); var token=collectionCancellation.Token; token.ThrowIfCancellationRequested();
+            var config = await AgentFiles.ReadAsync(); collectionCancellation.Token.ThrowIfCancellationRequested();
             if(!string.IsNullOrWhiteSpace(config.OfflineLicense)) organization.Text = OfflineLicense.Validate(config.OfflineLicense,config.InstallationId,false);
             else if(config.Role!="client" && !licenseConfirmed) throw new InvalidOperationException("Confirme a licença online ou importe uma licença offline antes de coletar.");
             // The interval is clamped to one minute through one day. For example, 0 becomes 1
@@ -127,7 +127,6 @@ public sealed class AgentApp : Application
             var printers = discovered.Keys.Where(ip => allowed.ContainsKey(ip) && selectedPrinters.Contains(ip)).Select(ip => allowed[ip]).ToArray();
             var hasPrinters = config.Role != "client" && config.NetworkCollectionEnabled && printers.Length > 0;
             SetStatus(AgentStatus.Collecting, "Coletando contadores das impressoras…");
-            var queue = readingQueue;
             var collectors = new List<IPrinterCollector>();
             if (hasPrinters) collectors.Add(new NetworkPrinterCollector(printers, new PrinterSnmpReader(),
                 (message, failed) => AppendLog(message, Color.Parse(failed ? "#FFB454" : "#10BE87"))));
@@ -135,13 +134,13 @@ public sealed class AgentApp : Application
             // Selection keys for USB are "usb:" plus the printer name, and the 4-character prefix
             // is stripped here. For example, "usb:Office" becomes "Office".
             if (hasUsb) collectors.Add(new UsbPrinterCollector(selectedPrinters.Where(key => key.StartsWith("usb:")).Select(key => key[4..]).ToArray()));
-            var coordinator = new CollectionCoordinator(collectors, queue, null);
+            var coordinator = new CollectionCoordinator(collectors, readingQueue, null);
             var result = await coordinator.CollectAsync(collectionCancellation.Token);
             // An empty run counts as failed: success needs at least one reading and no collector
             // failures.
             lastCollectionSucceeded = result.Readings.Count > 0 && result.Failures.Count == 0;
             foreach (var reading in result.Readings) RecordReading(reading); await SaveInventoryAsync(); RefreshPrinters();
-            var pending=await queue.PeekAsync(stopping.Token);
+            var pending=await readingQueue.PeekAsync(stopping.Token);
             // The status is idle when paused, or when there is nothing to collect and nothing
             // pending. Otherwise the coordinator's status is shown.
             SetStatus(paused || (!hasPrinters && !hasUsb && pending.Count == 0) ? AgentStatus.Idle : coordinator.Status, $"Última coleta: {DateTime.Now:dd/MM HH:mm:ss} · {result.Readings.Count} leitura(s) · {pending.Count} pendente(s)" + (hasPrinters || hasUsb ? "" : " · Localize e selecione impressoras na aba Impressoras."));
@@ -283,13 +282,11 @@ public sealed class AgentApp : Application
         // internet.
         if(!string.IsNullOrWhiteSpace(configuration.OfflineLicense)){syncStatus.Text="Licença offline: nenhuma leitura é enviada à internet. Use PDF ou CSV.";return;}
         using var http=new HttpClient(AgentHttp.Handler(configuration));http.Timeout=TimeSpan.FromSeconds(30);
-        var pending=await readingQueue.PeekAsync(stopping.Token);
         // The count before sending distinguishes "nothing to send" from a completed send.
-        var before=pending.Count;
+        var before=(await readingQueue.PeekAsync(stopping.Token)).Count;
         var coordinator=new CollectionCoordinator([],readingQueue,new HttpReadingPublisher(http,configuration));
         await coordinator.SyncAsync(stopping.Token);
-        var current=await readingQueue.PeekAsync(stopping.Token);
-        var remaining=current.Count;
+        var remaining=(await readingQueue.PeekAsync(stopping.Token)).Count;
         syncStatus.Text=coordinator.LastError is not null?"Envio não concluído. Leituras preservadas para nova tentativa: "+coordinator.LastError:before==0?"Nenhuma leitura pendente para enviar.":$"Envio concluído às {DateTime.Now:HH:mm:ss}. {remaining} leitura(s) pendente(s).";
         }
         catch(OperationCanceledException) when(stopping.IsCancellationRequested){return;}
@@ -663,8 +660,8 @@ public sealed class AgentApp : Application
             if(!string.IsNullOrWhiteSpace(config.OfflineLicense)){return;}
             if(string.IsNullOrWhiteSpace(config.EnrollmentToken)||!Uri.TryCreate(config.ApiBaseUrl,UriKind.Absolute,out var uri)||uri.Scheme!="https")return;
             using var http=new HttpClient(AgentHttp.Handler(config));http.Timeout=TimeSpan.FromSeconds(20);
-            using var client=http;client.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",config.EnrollmentToken);client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));client.DefaultRequestHeaders.Add("X-DRADAZO-Agent-Device",config.InstallationId);
-            using var response=await client.PostAsJsonAsync(config.ApiBaseUrl.TrimEnd('/')+"/agent/poll",new { device_uid=config.InstallationId, version=typeof(AgentApp).Assembly.GetName().Version?.ToString(3)},stopping.Token);
+            http.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",config.EnrollmentToken);http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));http.DefaultRequestHeaders.Add("X-DRADAZO-Agent-Device",config.InstallationId);
+            using var response=await http.PostAsJsonAsync(config.ApiBaseUrl.TrimEnd('/')+"/agent/poll",new { device_uid=config.InstallationId, version=typeof(AgentApp).Assembly.GetName().Version?.ToString(3)},stopping.Token);
             // 401 and 403 clear the confirmation. EnsureSuccessStatusCode then throws, so
             // confirmation is set back to true only on a success status.
             if((int)response.StatusCode is 401 or 403)licenseConfirmed=false;
@@ -676,12 +673,12 @@ public sealed class AgentApp : Application
             // The marker scope is a SHA-256 hex digest of the server address plus the enrollment
             // token. A marker written under another server or credential therefore never matches,
             // even if the command ids collide.
-            var fingerprint=config.ApiBaseUrl+":"+config.EnrollmentToken;fingerprint=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint)));
+            var scope=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(config.ApiBaseUrl+":"+config.EnrollmentToken)));
             bool alreadyHandled=false,success=false;
             // A marker only counts when both the id and the scope match. Its saved success flag is
             // reused, so a completion that failed to post is retried with the same result and
             // without a second collection.
-            if(File.Exists(marker)){using var old=JsonDocument.Parse(await File.ReadAllTextAsync(marker,stopping.Token));alreadyHandled=old.RootElement.GetProperty("id").GetInt64()==id&&old.RootElement.GetProperty("scope").GetString()==fingerprint;success=old.RootElement.TryGetProperty("success",out var saved)&&saved.GetBoolean();}
+            if(File.Exists(marker)){using var old=JsonDocument.Parse(await File.ReadAllTextAsync(marker,stopping.Token));alreadyHandled=old.RootElement.GetProperty("id").GetInt64()==id&&old.RootElement.GetProperty("scope").GetString()==scope;success=old.RootElement.TryGetProperty("success",out var saved)&&saved.GetBoolean();}
             success=alreadyHandled&&success;
             // While paused the command is not run and no marker is written. The server is told
             // success false with the paused message, and the same command still runs once a later
@@ -692,9 +689,9 @@ public sealed class AgentApp : Application
                 // Success needs a collection with readings and no failures, and also an empty
                 // queue after the sync. Anything left pending reports false.
                 await CollectAsync();await SyncAsync();success=lastCollectionSucceeded&&(await readingQueue.PeekAsync(stopping.Token)).Count==0;
-                await File.WriteAllTextAsync(marker,JsonSerializer.Serialize(new{id,scope=fingerprint,success}),stopping.Token);
+                await File.WriteAllTextAsync(marker,JsonSerializer.Serialize(new{id,scope,success}),stopping.Token);
             }
-            using var complete=await client.PostAsJsonAsync(config.ApiBaseUrl.TrimEnd('/')+"/agent/commands/"+id+"/complete",new{device_uid=config.InstallationId,success,message=paused?"Coleta pausada localmente pelo operador.":success?"Ciclo executado; consulte as leituras e os diagnósticos do Agent.":"Envio pendente; leituras preservadas no Agent."},stopping.Token);
+            using var complete=await http.PostAsJsonAsync(config.ApiBaseUrl.TrimEnd('/')+"/agent/commands/"+id+"/complete",new{device_uid=config.InstallationId,success,message=paused?"Coleta pausada localmente pelo operador.":success?"Ciclo executado; consulte as leituras e os diagnósticos do Agent.":"Envio pendente; leituras preservadas no Agent."},stopping.Token);
             complete.EnsureSuccessStatusCode();
         }
         catch(Exception ex) when(!stopping.IsCancellationRequested){AppendLog("Comunicação com painel: "+ex.Message,Color.Parse("#FFB454"));}
