@@ -33,9 +33,10 @@ public sealed class SettingsWindow : UserControl
 
     public event System.Action? Saved;
     /// <summary>
-    /// isCollecting is checked on every save to block changes while readings are in progress.
+    /// isBusy is checked on every save to block changes while a scan, collection, upload or poll is
+    /// running.
     /// </summary>
-    public SettingsWindow(Func<bool> isCollecting)
+    public SettingsWindow(Func<bool> isBusy)
     {
         foreach (var control in new Control[] { server, token, addresses, proxyUrl, proxyUser, proxyPassword, relayHost, relayFingerprint, relayToken, serverFingerprint }) { control.Width = 600; control.MaxWidth = 600; control.HorizontalAlignment = HorizontalAlignment.Left; }
         foreach (var control in new Control[] { interval, syncInterval, relayPort, community }) { control.Width = 180; control.HorizontalAlignment = HorizontalAlignment.Left; }
@@ -47,16 +48,16 @@ public sealed class SettingsWindow : UserControl
                 // Any save is refused while a scan, collection or upload is running. Every
                 // rejection in this handler is a thrown exception whose message lands in the catch
                 // below, so nothing is saved.
-                if (isCollecting()) throw new InvalidOperationException("Pare a varredura e aguarde a coleta ou o envio terminar antes de alterar a configuração.");
+                if (isBusy()) throw new InvalidOperationException("Pare a varredura e aguarde a coleta ou o envio terminar antes de alterar a configuração.");
                 // A USB client or an offline-licensed install has no cloud enrollment, so the URL
                 // and token checks below are skipped for it.
-                bool offlineLicense = !string.IsNullOrWhiteSpace(configuration.OfflineLicense) || role.SelectedIndex == 1;
+                bool noCloudEnrollment = !string.IsNullOrWhiteSpace(configuration.OfflineLicense) || role.SelectedIndex == 1;
                 // Checked only when this machine is a server accepting USB collectors. A generated
                 // key (48 hex chars) always passes.
                 if (role.SelectedIndex != 1 && relayEnabled.IsChecked == true && (relayToken.Text?.Length ?? 0) < 32) throw new InvalidOperationException("Informe uma chave de pareamento com pelo menos 32 caracteres.");
                 bool httpsServer = Uri.TryCreate(server.Text?.Trim(), UriKind.Absolute, out var apiUri) && apiUri.Scheme == "https";
-                if (!offlineLicense && !httpsServer) throw new InvalidOperationException("Informe a URL HTTPS do servidor.");
-                if (!offlineLicense && string.IsNullOrWhiteSpace(token.Text)) throw new InvalidOperationException("Informe o token da instalação fornecido pela loja.");
+                if (!noCloudEnrollment && !httpsServer) throw new InvalidOperationException("Informe a URL HTTPS do servidor.");
+                if (!noCloudEnrollment && string.IsNullOrWhiteSpace(token.Text)) throw new InvalidOperationException("Informe o token da instalação fornecido pela loja.");
                 // apiUri is null only when parsing failed. This fallback gives the skipped case a
                 // valid absolute URI for the comparison and the saved ApiBaseUrl.
                 apiUri ??= new Uri("https://offline.invalid/api");
@@ -88,7 +89,7 @@ public sealed class SettingsWindow : UserControl
                 var resolvedTargets = NetworkTargets.Expand(parsedPrinters);
                 // Fields not set here, such as OfflineLicense, carry over from the loaded
                 // configuration.
-                var next = configuration with
+                var updated = configuration with
                 {
                     AutomaticSyncEnabled = automaticSync.IsChecked == true,
                     SyncIntervalMinutes = (int)(syncInterval.Value ?? 30),
@@ -103,10 +104,7 @@ public sealed class SettingsWindow : UserControl
                     NetworkCollectionEnabled = role.SelectedIndex != 1,
                     UsbCollectionEnabled = role.SelectedIndex == 1,
                     EmbeddedCollectionEnabled = configuration.EmbeddedCollectionEnabled,
-                    NetworkPrinters = parsedPrinters
-                };
-                var updated = next with
-                {
+                    NetworkPrinters = parsedPrinters,
                     Role = role.SelectedIndex == 1 ? "client" : "server",
                     RelayEnabled = relayEnabled.IsChecked == true,
                     RelayHost = relayHost.Text?.Trim() ?? "",
